@@ -196,6 +196,18 @@ internal class Module
 	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
 	public static unsafe extern int gc (void* destination, uint size, void* source);
 
+	[DllImport("MSVCP90.dll")]
+	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	public static extern void fe (int value);
+
+	[DllImport("MSVCP90.dll")]
+	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	public static unsafe extern std.aj* fi (std.aj* target, std.aj* source, uint position, uint count);
+
+	[DllImport("secur32.dll")]
+	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	public static unsafe extern _SECURITY_FUNCTION_TABLE_A* InitSecurityInterfaceA ();
+
 	[SpecialName]
 	public static unsafe ELVENO.eBeam.eBeamServer2.eBeamSSL.SSLServer.SSLServer.CLIENTDATA* InitClientData (ELVENO.eBeam.eBeamServer2.eBeamSSL.SSLServer.SSLServer.CLIENTDATA* h, _SECURITY_FUNCTION_TABLE_A* pSecFunc)
 	{
