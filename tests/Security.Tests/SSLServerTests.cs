@@ -51,6 +51,7 @@ public class SSLServerTests
         public readonly SslStream Client;
         public readonly ManualResetEventSlim Handshaken = new ManualResetEventSlim(), Ended = new ManualResetEventSlim();
         public readonly Process OpenSsl;
+        public readonly NetworkStream Raw;
         public Exception Failure;
         readonly Socket socket;
 
@@ -67,7 +68,8 @@ public class SSLServerTests
                 var tcp = new TcpClient();
                 tcp.Connect((IPEndPoint)listener.LocalEndpoint);
                 tcp.ReceiveTimeout = 10000;
-                Client = new SslStream(tcp.GetStream(), false, (sender, cert, chain, errors) => true);
+                Raw = tcp.GetStream();
+                Client = new SslStream(Raw, false, (sender, cert, chain, errors) => true);
             }
             socket = listener.AcceptSocket();
             listener.Stop();
@@ -183,6 +185,26 @@ public class SSLServerTests
             Assert.True(s.Connect());
             s.Server.DoWrite = (bytes, handshaking) => false;
             Assert.Throws<SSLSendException>(() => s.Server.SendSSL(new byte[1]));
+        }
+    }
+
+    [Fact]
+    public void ReadSSL_FailsOnARecordThatIsNotTheClients()
+    {
+        byte[] hello = { 0x16, 3, 1, 0, 4, 1, 0, 0, 0 }, data = new byte[37];
+        new byte[] { 0x17, 3, 3, 0, 32 }.CopyTo(data, 0);
+        using (var s = new Session())
+        {
+            s.Raw.Write(hello, 0, hello.Length);
+            Assert.True(s.Ended.Wait(10000));
+            Assert.IsType<SSLReadException>(s.Failure);
+        }
+        using (var s = new Session())
+        {
+            Assert.True(s.Connect());
+            s.Raw.Write(data, 0, data.Length);
+            Assert.True(s.Ended.Wait(10000));
+            Assert.IsType<SSLReadException>(s.Failure);
         }
     }
 
