@@ -387,6 +387,9 @@ namespace ELVENO.eBeam.eBeamServer2.eBeamSSL.SSLServer
             }
         }
 
+        /// <summary>
+        /// Deletes the security context; the session is no longer connected.
+        /// </summary>
         private int DeleteContext()
         {
             int status = ((delegate* unmanaged[Stdcall]<_SecHandle*, int>)m_pSecurityFunc->DeleteSecurityContext)(&m_pClientData->hContext);
@@ -394,6 +397,7 @@ namespace ELVENO.eBeam.eBeamServer2.eBeamSSL.SSLServer
             m_bConnected = false;
             return status;
         }
+
         /// <summary>
         /// Native code calls this with outgoing encrypted bytes. The handler's result goes back to
         /// native code as a one-byte boolean.

@@ -114,6 +114,12 @@ public class SSLServerTests
             return data;
         }
 
+        public void AssertEndedWith<T>()
+        {
+            Assert.True(Ended.Wait(10000));
+            Assert.IsType<T>(Failure);
+        }
+
         public void Dispose()
         {
             Client?.Dispose();
@@ -171,8 +177,7 @@ public class SSLServerTests
         {
             Assert.True(s.Connect());
             s.OpenSsl.StandardInput.Close();
-            Assert.True(s.Ended.Wait(10000));
-            Assert.IsType<SSLServerDisconnectedException>(s.Failure);
+            s.AssertEndedWith<SSLServerDisconnectedException>();
         }
     }
 
@@ -196,15 +201,13 @@ public class SSLServerTests
         using (var s = new Session())
         {
             s.Raw.Write(hello, 0, hello.Length);
-            Assert.True(s.Ended.Wait(10000));
-            Assert.IsType<SSLReadException>(s.Failure);
+            s.AssertEndedWith<SSLReadException>();
         }
         using (var s = new Session())
         {
             Assert.True(s.Connect());
             s.Raw.Write(data, 0, data.Length);
-            Assert.True(s.Ended.Wait(10000));
-            Assert.IsType<SSLReadException>(s.Failure);
+            s.AssertEndedWith<SSLReadException>();
         }
     }
 
@@ -231,8 +234,7 @@ public class SSLServerTests
         using (var s = new Session(true))
         {
             Assert.False(s.Connect());
-            Assert.True(s.Ended.Wait(10000));
-            Assert.IsType<SSLReadException>(s.Failure);
+            s.AssertEndedWith<SSLReadException>();
         }
     }
 }
