@@ -175,7 +175,7 @@ namespace ELVENO.eBeam.eBeamServer2.eBeamSSL.SSLServer
                 throw Fail(new SSLSendException("QueryContextAttributesA failed ", (uint)status));
             byte* pRecord = (byte*)Module.malloc(sizes.cbHeader + sizes.cbMaximumMessage + sizes.cbTrailer);
             byte* pData = pRecord + sizes.cbHeader;
-            r* pMessage = Module.InitBufferDesc4((r*)Module.@new((uint)sizeof(r)), m_pSecurityFunc, false);
+            BufferDesc4* pMessage = Module.InitBufferDesc4((BufferDesc4*)Module.@new((uint)sizeof(BufferDesc4)), m_pSecurityFunc, false);
             try
             {
                 for (int offset = 0; offset < data.Length; offset += (int)sizes.cbMaximumMessage)
@@ -186,7 +186,7 @@ namespace ELVENO.eBeam.eBeamServer2.eBeamSSL.SSLServer
                     Module.SetDataBuffer4(pMessage, 1, pData, length);
                     Module.SetStreamTrailerBuffer4(pMessage, 2, pData + length, (int)sizes.cbTrailer);
                     Module.ClearBuffer4(pMessage, 3);
-                    status = ((delegate* unmanaged[Stdcall]<_SecHandle*, uint, r*, uint, int>)m_pSecurityFunc->EncryptMessage)(
+                    status = ((delegate* unmanaged[Stdcall]<_SecHandle*, uint, BufferDesc4*, uint, int>)m_pSecurityFunc->EncryptMessage)(
                         &m_pClientData->hContext, 0, pMessage, 0);
                     if (status != 0)
                         throw Fail(new SSLSendException("EncryptMessage failed ", (uint)status));
@@ -208,14 +208,14 @@ namespace ELVENO.eBeam.eBeamServer2.eBeamSSL.SSLServer
         /// </summary>
         public void Close()
         {
-            p* pToken = Module.InitBufferDesc1((p*)Module.@new((uint)sizeof(p)), m_pSecurityFunc, false);
+            BufferDesc1* pToken = Module.InitBufferDesc1((BufferDesc1*)Module.@new((uint)sizeof(BufferDesc1)), m_pSecurityFunc, false);
             uint* pType = (uint*)Module.malloc(4);
             try
             {
                 *pType = 1; // SCHANNEL_SHUTDOWN
                 Module.SetTokenBuffer1(pToken, 0, pType, 4);
                 string step = "ApplyControlToken";
-                int status = ((delegate* unmanaged[Stdcall]<_SecHandle*, p*, int>)m_pSecurityFunc->ApplyControlToken)(
+                int status = ((delegate* unmanaged[Stdcall]<_SecHandle*, BufferDesc1*, int>)m_pSecurityFunc->ApplyControlToken)(
                     &m_pClientData->hContext, pToken);
                 if (status == 0)
                 {
@@ -254,7 +254,7 @@ namespace ELVENO.eBeam.eBeamServer2.eBeamSSL.SSLServer
         /// </summary>
         private int Handshake()
         {
-            o* pIn = Module.InitBufferDesc2((o*)Module.@new((uint)sizeof(o)), m_pSecurityFunc, false);
+            BufferDesc2* pIn = Module.InitBufferDesc2((BufferDesc2*)Module.@new((uint)sizeof(BufferDesc2)), m_pSecurityFunc, false);
             try
             {
                 Module.SetTokenBuffer2(pIn, 0, (void*)m_pClientData->pPending, m_pClientData->nPending);
@@ -284,9 +284,9 @@ namespace ELVENO.eBeam.eBeamServer2.eBeamSSL.SSLServer
         /// <summary>
         /// Calls AcceptSecurityContext and sends the token it gives, if any, to the client.
         /// </summary>
-        private int Accept(o* pIn)
+        private int Accept(BufferDesc2* pIn)
         {
-            p* pOut = Module.InitBufferDesc1((p*)Module.@new((uint)sizeof(p)), m_pSecurityFunc, true);
+            BufferDesc1* pOut = Module.InitBufferDesc1((BufferDesc1*)Module.@new((uint)sizeof(BufferDesc1)), m_pSecurityFunc, true);
             try
             {
                 Module.SetTokenBuffer1(pOut, 0, null, 0);
@@ -295,7 +295,7 @@ namespace ELVENO.eBeam.eBeamServer2.eBeamSSL.SSLServer
                     request |= (uint)InitializeSecurityContextRequirements.ISCREQ_MUTUAL_AUTH;
                 uint attributes;
                 _SecHandle* phContext = &m_pClientData->hContext;
-                int status = ((delegate* unmanaged[Stdcall]<_SecHandle*, _SecHandle*, o*, uint, uint, _SecHandle*, p*, uint*, void*, int>)m_pSecurityFunc->AcceptSecurityContext)(
+                int status = ((delegate* unmanaged[Stdcall]<_SecHandle*, _SecHandle*, BufferDesc2*, uint, uint, _SecHandle*, BufferDesc1*, uint*, void*, int>)m_pSecurityFunc->AcceptSecurityContext)(
                     m_phServerCreds, phContext->dwLower == -1 ? null : phContext, pIn, request, 0, phContext, pOut, &attributes, null);
                 _SecBuffer* pToken = Module.GetBuffer1(pOut, 0);
                 if (pToken->pvBuffer != 0)
@@ -317,14 +317,14 @@ namespace ELVENO.eBeam.eBeamServer2.eBeamSSL.SSLServer
         /// </summary>
         private int Decrypt()
         {
-            r* pMessage = Module.InitBufferDesc4((r*)Module.@new((uint)sizeof(r)), m_pSecurityFunc, false);
+            BufferDesc4* pMessage = Module.InitBufferDesc4((BufferDesc4*)Module.@new((uint)sizeof(BufferDesc4)), m_pSecurityFunc, false);
             try
             {
                 Module.SetDataBuffer4(pMessage, 0, (void*)m_pClientData->pPending, m_pClientData->nPending);
                 Module.ClearBuffer4(pMessage, 1);
                 Module.ClearBuffer4(pMessage, 2);
                 Module.ClearBuffer4(pMessage, 3);
-                int status = ((delegate* unmanaged[Stdcall]<_SecHandle*, r*, uint, uint*, int>)m_pSecurityFunc->DecryptMessage)(
+                int status = ((delegate* unmanaged[Stdcall]<_SecHandle*, BufferDesc4*, uint, uint*, int>)m_pSecurityFunc->DecryptMessage)(
                     &m_pClientData->hContext, pMessage, 0, null);
                 if (status == SEC_E_INCOMPLETE_MESSAGE)
                     return -1;

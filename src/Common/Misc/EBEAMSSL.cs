@@ -249,7 +249,7 @@ internal class Module
 	/// the release flag lives.
 	/// </summary>
 	[SpecialName]
-	public static unsafe o* InitBufferDesc2 (o* h, _SECURITY_FUNCTION_TABLE_A* pSecurityFunc, [MarshalAs(UnmanagedType.U1)] bool bRelease)
+	public static unsafe BufferDesc2* InitBufferDesc2 (BufferDesc2* h, _SECURITY_FUNCTION_TABLE_A* pSecurityFunc, [MarshalAs(UnmanagedType.U1)] bool bRelease)
 	{
 		*(int*)((byte*)h + 12) = (int)pSecurityFunc;
 		*(bool*)((byte*)h + 40) = bRelease;
@@ -259,23 +259,21 @@ internal class Module
 		return h;
 	}
 
-	public static unsafe void SetTokenBuffer2 (o*h, int nBuff, void* pvBuffer, int nLen)
+	public static unsafe void SetTokenBuffer2 (BufferDesc2* h, int nBuff, void* pvBuffer, int nLen)
 	{
 		// Buffer n's cbBuffer sits at 16 + 12n and its BufferType at 20 + 12n. For n = 1 these are
 		// 28 and 32. nBuff is not range-checked and must be below the count set at init, or the
 		// write lands on the release flag or beyond.
-		o* i = (o*)((byte*)h + nBuff * 12);
-		*(int*)((byte*)i + 20) = 2;
-		*(int*)((byte*)i + 16) = nLen;
+		*(int*)((byte*)h + nBuff * 12 + 20) = 2;
+		*(int*)((byte*)h + nBuff * 12 + 16) = nLen;
 		*(int*)((byte*)h + (nBuff + 2) * 12) = (int)pvBuffer;
 	}
 
-	public static unsafe void ClearBuffer2 (o*h, int nBuff)
+	public static unsafe void ClearBuffer2 (BufferDesc2* h, int nBuff)
 	{
 		// Marks the slot as SECBUFFER_EMPTY (0) with zero length and a null pointer.
-		o* i = (o*)((byte*)h + nBuff * 12);
-		*(int*)((byte*)i + 20) = 0;
-		*(int*)((byte*)i + 16) = 0;
+		*(int*)((byte*)h + nBuff * 12 + 20) = 0;
+		*(int*)((byte*)h + nBuff * 12 + 16) = 0;
 		*(int*)((byte*)h + (nBuff + 2) * 12) = 0;
 	}
 
@@ -283,7 +281,7 @@ internal class Module
 	/// Returns the SecBuffer at index i with no bounds check; i must be below the descriptor's
 	/// buffer count.
 	/// </summary>
-	public static unsafe _SecBuffer* GetBuffer2 (o*h, uint i)
+	public static unsafe _SecBuffer* GetBuffer2 (BufferDesc2* h, uint i)
 	{
 		return (_SecBuffer*)((byte*)h + (int)(i * 12u) + 16);
 	}
@@ -293,7 +291,7 @@ internal class Module
 	/// 12 = 28.
 	/// </summary>
 	[SpecialName]
-	public static unsafe p* InitBufferDesc1 (p*h, _SECURITY_FUNCTION_TABLE_A* pSecurityFunc, [MarshalAs(UnmanagedType.U1)] bool bRelease)
+	public static unsafe BufferDesc1* InitBufferDesc1 (BufferDesc1* h, _SECURITY_FUNCTION_TABLE_A* pSecurityFunc, [MarshalAs(UnmanagedType.U1)] bool bRelease)
 	{
 		*(int*)((byte*)h + 12) = (int)pSecurityFunc;
 		*(bool*)((byte*)h + 28) = bRelease;
@@ -303,16 +301,15 @@ internal class Module
 		return h;
 	}
 
-	public static unsafe void SetTokenBuffer1 (p*h, int nBuff, void* pvBuffer, int nLen)
+	public static unsafe void SetTokenBuffer1 (BufferDesc1* h, int nBuff, void* pvBuffer, int nLen)
 	{
 		// Type 2 is SECBUFFER_TOKEN. With one buffer only nBuff = 0 stays inside the descriptor.
-		p* i = (p*)((byte*)h + nBuff * 12);
-		*(int*)((byte*)i + 20) = 2;
-		*(int*)((byte*)i + 16) = nLen;
+		*(int*)((byte*)h + nBuff * 12 + 20) = 2;
+		*(int*)((byte*)h + nBuff * 12 + 16) = nLen;
 		*(int*)((byte*)h + (nBuff + 2) * 12) = (int)pvBuffer;
 	}
 
-	public static unsafe _SecBuffer* GetBuffer1 (p*h, uint i)
+	public static unsafe _SecBuffer* GetBuffer1 (BufferDesc1* h, uint i)
 	{
 		return (_SecBuffer*)((byte*)h + (int)(i * 12u) + 16);
 	}
@@ -322,7 +319,7 @@ internal class Module
 	/// where the release flag is stored.
 	/// </summary>
 	[SpecialName]
-	public static unsafe r* InitBufferDesc4 (r*h, _SECURITY_FUNCTION_TABLE_A* pSecurityFunc, [MarshalAs(UnmanagedType.U1)] bool bRelease)
+	public static unsafe BufferDesc4* InitBufferDesc4 (BufferDesc4* h, _SECURITY_FUNCTION_TABLE_A* pSecurityFunc, [MarshalAs(UnmanagedType.U1)] bool bRelease)
 	{
 		*(int*)((byte*)h + 12) = (int)pSecurityFunc;
 		*(bool*)((byte*)h + 64) = bRelease;
@@ -332,42 +329,38 @@ internal class Module
 		return h;
 	}
 
-	public static unsafe void SetDataBuffer4 (r*h, int nBuff, void* pvBuffer, int nLen)
+	public static unsafe void SetDataBuffer4 (BufferDesc4* h, int nBuff, void* pvBuffer, int nLen)
 	{
 		// Type 1 is SECBUFFER_DATA.
-		r* i = (r*)((byte*)h + nBuff * 12);
-		*(int*)((byte*)i + 20) = 1;
-		*(int*)((byte*)i + 16) = nLen;
+		*(int*)((byte*)h + nBuff * 12 + 20) = 1;
+		*(int*)((byte*)h + nBuff * 12 + 16) = nLen;
 		*(int*)((byte*)h + (nBuff + 2) * 12) = (int)pvBuffer;
 	}
 
-	public static unsafe void SetStreamHeaderBuffer4 (r*h, int nBuff, void* pvBuffer, int nLen)
+	public static unsafe void SetStreamHeaderBuffer4 (BufferDesc4* h, int nBuff, void* pvBuffer, int nLen)
 	{
 		// Type 7 is SECBUFFER_STREAM_HEADER.
-		r* i = (r*)((byte*)h + nBuff * 12);
-		*(int*)((byte*)i + 20) = 7;
-		*(int*)((byte*)i + 16) = nLen;
+		*(int*)((byte*)h + nBuff * 12 + 20) = 7;
+		*(int*)((byte*)h + nBuff * 12 + 16) = nLen;
 		*(int*)((byte*)h + (nBuff + 2) * 12) = (int)pvBuffer;
 	}
 
-	public static unsafe void SetStreamTrailerBuffer4 (r*h, int nBuff, void* pvBuffer, int nLen)
+	public static unsafe void SetStreamTrailerBuffer4 (BufferDesc4* h, int nBuff, void* pvBuffer, int nLen)
 	{
 		// Type 6 is SECBUFFER_STREAM_TRAILER.
-		r* i = (r*)((byte*)h + nBuff * 12);
-		*(int*)((byte*)i + 20) = 6;
-		*(int*)((byte*)i + 16) = nLen;
+		*(int*)((byte*)h + nBuff * 12 + 20) = 6;
+		*(int*)((byte*)h + nBuff * 12 + 16) = nLen;
 		*(int*)((byte*)h + (nBuff + 2) * 12) = (int)pvBuffer;
 	}
 
-	public static unsafe void ClearBuffer4 (r*h, int nBuff)
+	public static unsafe void ClearBuffer4 (BufferDesc4* h, int nBuff)
 	{
-		r* i = (r*)((byte*)h + nBuff * 12);
-		*(int*)((byte*)i + 20) = 0;
-		*(int*)((byte*)i + 16) = 0;
+		*(int*)((byte*)h + nBuff * 12 + 20) = 0;
+		*(int*)((byte*)h + nBuff * 12 + 16) = 0;
 		*(int*)((byte*)h + (nBuff + 2) * 12) = 0;
 	}
 
-	public static unsafe _SecBuffer* GetBuffer4 (r*h, uint i)
+	public static unsafe _SecBuffer* GetBuffer4 (BufferDesc4* h, uint i)
 	{
 		return (_SecBuffer*)((byte*)h + (int)(i * 12u) + 16);
 	}

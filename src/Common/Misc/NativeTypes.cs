@@ -37,11 +37,11 @@ internal struct _SecBuffer
 
 // SecBufferDesc followed by 2, 1 or 4 SecBuffers, the function table and the release flag.
 [StructLayout(LayoutKind.Sequential, Size = 44)]
-internal struct o { }
+internal struct BufferDesc2 { }
 [StructLayout(LayoutKind.Sequential, Size = 32)]
-internal struct p { }
+internal struct BufferDesc1 { }
 [StructLayout(LayoutKind.Sequential, Size = 68)]
-internal struct r { }
+internal struct BufferDesc4 { }
 
 internal struct _SecPkgContext_StreamSizes
 {
