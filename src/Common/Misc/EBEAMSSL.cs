@@ -226,13 +226,13 @@ internal class Module
 	/// same thread, because a Windows mutex is owned by the thread that waited on it.
 	/// </summary>
 	[SpecialName]
-	public static unsafe ELVENO.eBeam.eBeamServer2.eBeamSSL.SSLServer.MutexLock* InitMutexLock (ELVENO.eBeam.eBeamServer2.eBeamSSL.SSLServer.MutexLock* i, void* h)
+	public static unsafe ELVENO.eBeam.eBeamServer2.eBeamSSL.SSLServer.MutexLock* InitMutexLock (ELVENO.eBeam.eBeamServer2.eBeamSSL.SSLServer.MutexLock* h, void* hMutex)
 	{
-		*(int*)i = (int)h;
+		*(int*)h = (int)hMutex;
 		// The wait is INFINITE and its result is not checked, so this blocks until the mutex is
 		// obtained and proceeds even if the wait reports an abandoned mutex or failure.
-		WaitForSingleObject(h, 0xffffffff);
-		return i;
+		WaitForSingleObject(hMutex, 0xffffffff);
+		return h;
 	}
 
 	public static unsafe void ReleaseMutexLock (ELVENO.eBeam.eBeamServer2.eBeamSSL.SSLServer.MutexLock* h)
@@ -373,7 +373,7 @@ internal class Module
 	public static unsafe sbyte* MoveChars (sbyte*_First1, sbyte*_First2, uint _Count)
 	{
 		// memmove is used, so source and destination ranges may overlap.
-		return (sbyte*) memmove((void*)_First1, (void*)_First2, _Count);
+		return (sbyte*)memmove(_First1, _First2, _Count);
 	}
 
 	/// <summary>
@@ -427,7 +427,7 @@ internal class Module
 	{
 		*((uint*)h + 6) = 15;
 		*((uint*)h + 5) = 0;
-		*(((sbyte*)h + 4) + 0) = 0;
+		*((sbyte*)h + 4) = 0;
 		// Copies from position 0 with a count of 0xffffffff, meaning the whole of the source.
 		fi(h, _Right, 0, 0xffffffffU);
 		return h;
@@ -436,20 +436,18 @@ internal class Module
 	public static unsafe uint StringSize (std.aj*h)
 	{
 		// The length is stored at int index 5 and excludes the terminator.
-		return (uint)(((int*)h)[5]);
+		return ((uint*)h)[5];
 	}
 
 	public static unsafe sbyte* StringCStr (std.aj*h)
 	{
-		sbyte* _R0;
 		// A capacity (int index 6) below 16 means the text is held inline starting at byte offset
 		// 4; otherwise offset 4 holds a pointer to heap storage. Both branches must agree with
 		// StringData.
-		if ((uint)((int*)h)[6] < (uint)16)
-			_R0 = (sbyte*)h + 4;
+		if (((uint*)h)[6] < 16)
+			return (sbyte*)h + 4;
 		else
-			_R0 = (sbyte*)(*((int*)h + 1));
-		return _R0;
+			return (sbyte*)(*((int*)h + 1));
 	}
 
 	[SpecialName]
@@ -466,21 +464,19 @@ internal class Module
 	
 	public static unsafe sbyte* StringData (std.aj*h)
 	{
-		sbyte* _R0;
 		// Same inline-or-heap rule as StringCStr: capacity below 16 uses the inline bytes at
 		// offset 4.
-		if ((uint)((int*)h)[6] < (uint)16)
-			_R0 = (sbyte*)((int*)h + 1);
+		if (((uint*)h)[6] < 16)
+			return (sbyte*)((int*)h + 1);
 		else
-			_R0 = (sbyte*)(*((int*)h + 1));
-		return _R0;
+			return (sbyte*)(*((int*)h + 1));
 	}
 
 	public static unsafe void DeallocateChars (std.ar*h, sbyte* _Ptr, uint count)
 	{
 		// The count is ignored; memory must come from AllocateChars or AllocateRaw, since those
 		// use the matching new.
-		delete((void*)_Ptr);
+		delete(_Ptr);
 	}
 
 	public static unsafe uint StringMaxSize (std.aj*h)
