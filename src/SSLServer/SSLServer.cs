@@ -403,21 +403,14 @@ namespace ELVENO.eBeam.eBeamServer2.eBeamSSL.SSLServer
         /// native code as a one-byte boolean.
         /// </summary>
         [return: MarshalAs(UnmanagedType.U1)]
-        unsafe private bool DispatchSend(sbyte* data, uint length, [MarshalAs(UnmanagedType.U1)] bool flag)//__in_ecount(length)
+        unsafe private bool DispatchSend(sbyte* data, uint length, [MarshalAs(UnmanagedType.U1)] bool handshaking)
         {
-            //Declare and initialize variable(s)
             byte[] byarr = new byte[length];
-            byarr.Initialize();
-
-            IntPtr iptr = default(IntPtr);
-
-            //Processing...
-            iptr = new System.IntPtr(data);
             // The handler gets a managed copy of the bytes, separate from the native buffer. A
             // length of zero yields an empty array.
-            Marshal.Copy(iptr, byarr, 0, (int)length);
+            Marshal.Copy((IntPtr)data, byarr, 0, (int)length);
 
-            return DoWrite(byarr, flag);
+            return DoWrite(byarr, handshaking);
         }
 
      
@@ -425,21 +418,13 @@ namespace ELVENO.eBeam.eBeamServer2.eBeamSSL.SSLServer
         /// Native code calls this with decrypted incoming data. A negative length throws when the
         /// array is allocated, before anything is copied.
         /// </summary>
-        unsafe private void DispatchPlainData(void* data, int length)//__in_ecount(length)
+        unsafe private void DispatchPlainData(void* data, int length)
         {
-            //Declare and initialize variable(s)
             byte[] byarr = new byte[length];
-            byarr.Initialize();
-
-            IntPtr iptr = default(IntPtr);
-
-            //Processing...
-            iptr = new System.IntPtr(data);
-            Marshal.Copy(iptr, byarr, 0, length);
+            Marshal.Copy((IntPtr)data, byarr, 0, length);
 
             // The handler receives its own array, which native code cannot change afterwards.
             DoPlainData(byarr);
-
         }
         #endregion
 

@@ -47,7 +47,7 @@ namespace ELVENO.eBeam.eBeamServer2.eBeamSSL.Common.Misc
     /// </summary>
     public enum ServerCertChainPolicyStatus : int
     {
-        CERT_OK                    = (int)0x00000000,
+        CERT_OK                    = 0x00000000,
         /// <summary>
         /// All failure codes share the 0x800B01xx prefix and count up from here, so a new code must
         /// not reuse a low byte already taken.
@@ -91,7 +91,7 @@ namespace ELVENO.eBeam.eBeamServer2.eBeamSSL.SSLServer {
     /// <summary>
     /// Receives bytes after decryption, ready for the application layer.
     /// </summary>
-    public delegate void PlainData(byte[] ToSend);
+    public delegate void PlainData(byte[] Decrypted);
 
     #region ClientCertValidation
 
